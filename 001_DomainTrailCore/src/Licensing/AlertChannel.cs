@@ -1,0 +1,12 @@
+namespace DomainTrail.Core.Licensing;
+
+/// <summary>
+/// default(AlertChannel) is Tray, the first member.
+/// </summary>
+public enum AlertChannel
+{
+    Tray,
+    Teams,
+    Slack,
+    Email,
+}
