@@ -9,5 +9,5 @@ public enum AuditStatus
     NotAuditing,
     Unknown,
     NotNeeded,
-    Warning,
+    SmallLog,
 }

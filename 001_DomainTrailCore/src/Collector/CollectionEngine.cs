@@ -21,16 +21,6 @@ public sealed record LogInfo(bool Available, long OldestRecordId, long RecordCou
     public long NewestRecordId => RecordCount > 0 ? OldestRecordId + RecordCount - 1 : 0;
 }
 
-/// <summary>Where events come from. The real one reads the remote Security log; tests use a fake.</summary>
-public interface IEventSource
-{
-    LogInfo GetLogInfo(DcConfig dc, string? password);
-
-    /// <summary>Read-only. Never writes to the domain controller.</summary>
-    IEnumerable<RawEvent> Read(DcConfig dc, string? password, long afterRecordId, DateTime sinceUtc,
-                               IReadOnlyList<int> eventIds, CancellationToken ct);
-}
-
 public sealed class DcRunResult
 {
     public string Dc { get; set; } = "";

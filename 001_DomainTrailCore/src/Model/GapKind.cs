@@ -9,4 +9,10 @@ public enum GapKind
     LogCleared,
     WindowShorterThanRequested,
     ReadFailed,
+
+    /// <summary>The audit log was cleared, or rolled past us, before we read it.</summary>
+    ChangesLost,
+
+    /// <summary>An archived (.evtx) log could not be read.</summary>
+    ArchiveSkipped,
 }

@@ -3,18 +3,6 @@ using System.Text.Json.Serialization;
 namespace DomainTrail.Core.Model;
 
 /// <summary>
-/// GapKind is serialized by name on HistoryGap, so renaming a member changes the stored text.
-/// </summary>
-public enum GapKind
-{
-    /// <summary>The audit log was cleared, or rolled past us, before we read it.</summary>
-    ChangesLost,
-
-    /// <summary>An archived (.evtx) log could not be read.</summary>
-    ArchiveSkipped,
-}
-
-/// <summary>
 /// A hole in the record: a span of time in which changes may be missing.
 /// </summary>
 public sealed class HistoryGap
@@ -29,6 +17,9 @@ public sealed class HistoryGap
     /// End of the span. DetectedUtc below records when the gap was noticed, not when it happened.
     /// </summary>
     public DateTime ToUtc { get; set; }
+    /// <summary>
+    /// GapKind is serialized by name on HistoryGap, so renaming a member changes the stored text.
+    /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public GapKind Kind { get; set; }
     public string Text { get; set; } = "";

@@ -26,16 +26,6 @@ public sealed class ReportContext
     public string EditionNote = "";
 }
 
-public enum ReportKind
-{
-    Changes,
-    PrivilegedChanges,
-    PasswordResets,
-    Lockouts,
-    StaleAccounts,
-    Logons,
-}
-
 public static class ReportBuilder
 {
     public const string Disclaimer =

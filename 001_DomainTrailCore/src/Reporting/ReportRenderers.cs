@@ -1,16 +1,16 @@
 using System.Security.Cryptography;
 using System.Text;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 
 namespace DomainTrail.Core.Reporting;
 
 /// <summary>
 /// Turns a <see cref="Report"/> into a self-contained HTML page, a CSV, or a PDF. The PDF is
 /// painted with MigraDoc; PdfSharp is told once per process, before the first PDF, to use the
-/// Windows fonts unless a font resolver is already in place.
+/// system's fonts unless a font resolver is already in place.
 /// </summary>
 public static class ReportRenderers
 {
@@ -133,9 +133,9 @@ public static class ReportRenderers
             if (_fontsConfigured) return;
             try
             {
-                GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+                GlobalFontSettings.FontResolver = new PdfSharpCore.Utils.FontResolver();
             }
-            catch (InvalidOperationException) when (GlobalFontSettings.FontResolver != null || GlobalFontSettings.FallbackFontResolver != null)
+            catch (InvalidOperationException) when (GlobalFontSettings.FontResolver != null)
             {
                 // A resolver is already in place (the host or library set it first); leave it.
             }
@@ -147,7 +147,7 @@ public static class ReportRenderers
     {
         EnsureFonts();
 
-        var doc = new MigraDoc.DocumentObjectModel.Document();
+        var doc = new MigraDocCore.DocumentObjectModel.Document();
         doc.Info.Title = r.Title;
         doc.Info.Author = "DomainTrail";
         doc.Styles["Normal"].Font.Name = "Arial";

@@ -179,12 +179,12 @@ public static class CliApp
         AppLicense.Initialize();
         var type = (Option(args, "--type") ?? "").ToLowerInvariant() switch
         {
-            "changes" => ReportKind.AllChanges,
-            "privileged" => ReportKind.PrivilegedAccounts,
-            "passwords" => ReportKind.PasswordEvents,
-            "lockouts" => ReportKind.LockoutsFailures,
+            "changes" => ReportKind.Changes,
+            "privileged" => ReportKind.PrivilegedChanges,
+            "passwords" => ReportKind.PasswordResets,
+            "lockouts" => ReportKind.Lockouts,
             "stale" => ReportKind.StaleAccounts,
-            "logons" => ReportKind.LogonFailures,
+            "logons" => ReportKind.Logons,
             _ => throw new ArgumentException("--type must be changes, privileged, passwords, lockouts, stale or logons.")
         };
         // A missing or non-numeric --days, such as "--days abc", silently becomes 30.
@@ -238,7 +238,7 @@ public static class CliApp
             new EventStore(c.DataDir(false)).SaveAudit(result);
         }
 
-        // Counts controller errors plus Missing or Unknown findings. Any of them gives exit 1.
+        // Counts controller errors plus NotAuditing or Unknown findings. Any of them gives exit 1.
         var bad = 0;
         foreach (var dc in result.Dcs)
         {
@@ -248,7 +248,7 @@ public static class CliApp
             {
                 c.Out.WriteLine($"  [{f.Status}] {f.Subcategory}: needs {f.Needed}, now {f.Current}");
                 if (f.Fix.Length > 0) c.Out.WriteLine($"      Fix: {f.Fix}");
-                if (f.Status is AuditStatus.Missing or AuditStatus.Unknown) bad++;
+                if (f.Status is AuditStatus.NotAuditing or AuditStatus.Unknown) bad++;
             }
             if (dc.Limits.Length > 0) c.Out.WriteLine($"  Limits: {dc.Limits}");
         }
