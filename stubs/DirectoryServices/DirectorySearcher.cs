@@ -52,12 +52,15 @@ internal sealed class DirectorySearcher : IDisposable
         var file = folder == null ? null : System.IO.Path.Combine(folder, "directory.ldif");
         if (file == null || !File.Exists(file)) throw new COMException("The server is not operational.");
 
+        var text = Filter.Trim();
         var pos = 0;
-        var filter = ParseFilter(Filter.Trim(), ref pos);
-        if (pos != Filter.Trim().Length) throw new ArgumentException("The search filter is invalid.");
+        var filter = ParseFilter(text, ref pos);
+        if (pos != text.Length) throw new ArgumentException("The search filter is invalid.");
+        // Attribute names match without case, as the directory's do.
+        var load = new HashSet<string>(PropertiesToLoad.Cast<string>(), StringComparer.OrdinalIgnoreCase);
         var found = Ldif.Read(file).Where(filter)
-            .Select(entry => new SearchResult(PropertiesToLoad.Count == 0 ? entry
-                : entry.Where(kv => PropertiesToLoad.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase)));
+            .Select(entry => new SearchResult(load.Count == 0 ? entry
+                : entry.Where(kv => load.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase)));
         return new SearchResultCollection((SizeLimit > 0 ? found.Take(SizeLimit) : found).ToList());
     }
 
