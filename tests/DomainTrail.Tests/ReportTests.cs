@@ -77,6 +77,7 @@ public class ReportTests
         Assert.Equal("\"'=SUM(A1)\"", ReportRenderers.CsvCell("=SUM(A1)"));
         Assert.Equal("\"'-cmd\"", ReportRenderers.CsvCell("-cmd"));
         Assert.Equal("\"-12\"", ReportRenderers.CsvCell("-12"));
+        Assert.Equal("\"'-1+2\"", ReportRenderers.CsvCell("-1+2"));
         Assert.Equal("\"a \"\"b\"\", c\"", ReportRenderers.CsvCell("a \"b\", c"));
         Assert.Contains("\"'=cmd|' /C calc'!A0\"", ReportRenderers.Csv(report));
 

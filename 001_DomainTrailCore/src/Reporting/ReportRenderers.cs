@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using MigraDocCore.DocumentObjectModel;
@@ -94,9 +95,9 @@ public static class ReportRenderers
     {
         var v = value ?? "";
         // A leading =, +, @, tab or CR gets a quote prefix so spreadsheets show it as text rather
-        // than run it. A leading '-' is only prefixed when a non-digit follows: "-12" stays a
-        // number, "-cmd" becomes "'-cmd", and a lone "-" is left as is.
-        if (v.Length > 0 && (v[0] is '=' or '+' or '@' or '\t' or '\r' || (v[0] == '-' && v.Length > 1 && !char.IsDigit(v[1]))))
+        // than run it. A leading '-' is only prefixed when the whole cell is not a number: "-12"
+        // stays a number, "-cmd" and "-1+2" get the prefix, and a lone "-" is left as is.
+        if (v.Length > 0 && (v[0] is '=' or '+' or '@' or '\t' or '\r' || (v[0] == '-' && v.Length > 1 && !double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out _))))
             v = "'" + v;
         // Every cell is quoted and inner quotes are doubled, so commas, quotes and line breaks
         // stay inside the one cell.
