@@ -71,7 +71,7 @@ public sealed class DcDialogTests : IDisposable
     }
 
     [Fact]
-    public void Test_connection_gives_the_security_log_record_count()
+    public void Test_connection_gives_the_security_log_record_count_and_cancel_keeps_the_edited_controller()
     {
         var dcs = Path.Combine(_root, "dcs");
         Directory.CreateDirectory(Path.Combine(dcs, "dc01.corp.example"));
@@ -84,7 +84,8 @@ public sealed class DcDialogTests : IDisposable
         Environment.SetEnvironmentVariable("STUB_DC_DIR", dcs);
         try
         {
-            using var dialog = new DcDialog(null);
+            var existing = new DcConfig { Name = "dc00.corp.example" };
+            using var dialog = new DcDialog(existing);
             dialog.Show();
             Box(dialog, 0).Text = "dc01.corp.example";
             Click(dialog, "Test connection");
@@ -96,6 +97,8 @@ public sealed class DcDialogTests : IDisposable
             }
             Assert.True(Says(dialog, "Connected. The Security log holds 3 records, back to "),
                 string.Join(" | ", All(dialog).OfType<Label>().Select(l => l.Text)));
+            Click(dialog, "Cancel");
+            Assert.Equal("dc00.corp.example", existing.Name);
         }
         finally
         {

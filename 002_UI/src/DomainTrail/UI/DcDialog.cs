@@ -70,7 +70,7 @@ sealed class DcDialog : Form
     // None keeps the form open: the click handler closes it only when Check passes.
     var save = new Button { Text = "Save", AutoSize = true, DialogResult = DialogResult.None };
     var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
-    save.Click += (_, _) => { if (Check()) DialogResult = DialogResult.OK; };
+    save.Click += (_, _) => { if (Check(Dc)) DialogResult = DialogResult.OK; };
     _test.Click += async (_, _) => await TestAsync();
     // Right-to-left flow puts the first-added button rightmost, so the row reads Test, Save,
     // Cancel.
@@ -106,13 +106,13 @@ sealed class DcDialog : Form
       _password.PlaceholderText = "leave empty to keep the saved password";
   }
 
-  bool Check()
+  bool Check(DcConfig dc)
   {
     if (string.IsNullOrWhiteSpace(_name.Text)) { Say("Enter the domain controller's name.", false); return false; }
     if (_other.Checked && string.IsNullOrWhiteSpace(_user.Text)) { Say("Enter the account.", false); return false; }
-    Dc.Name = _name.Text.Trim();
-    Dc.UseOtherAccount = _other.Checked;
-    Dc.User = _other.Checked ? _user.Text.Trim() : "";
+    dc.Name = _name.Text.Trim();
+    dc.UseOtherAccount = _other.Checked;
+    dc.User = _other.Checked ? _user.Text.Trim() : "";
     // Null means "keep the stored password". The password is not trimmed, so spaces stay part of
     // it.
     NewPassword = _other.Checked && _password.Text.Length > 0 ? _password.Text : null;
@@ -121,17 +121,19 @@ sealed class DcDialog : Form
 
   async Task TestAsync()
   {
-    // Check also copies the fields into Dc and NewPassword, so the test uses what is on screen.
-    if (!Check()) return;
+    // Check copies the fields into dc, a copy of Dc, and into NewPassword, so the test uses what is
+    // on screen while Dc keeps its values until Save.
+    var dc = new DcConfig { Id = Dc.Id };
+    if (!Check(dc)) return;
     _test.Enabled = false;
     Say("Connecting...", true);
     try
     {
       // A typed password wins, then the saved one; null means the Windows account running
       // DomainTrail.
-      var pw = NewPassword ?? (Dc.UseOtherAccount ? CredentialStore.TryGet(Dc.CredentialKey, out _) : null);
+      var pw = NewPassword ?? (dc.UseOtherAccount ? CredentialStore.TryGet(dc.CredentialKey, out _) : null);
       // The remote read runs off the UI thread so the dialog stays responsive.
-      var info = await Task.Run(() => new EventLogSource().GetLogInfo(Dc, pw));
+      var info = await Task.Run(() => new EventLogSource().GetLogInfo(dc, pw));
       Say($"Connected. The Security log holds {info.RecordCount} records" +
         (info.OldestEventUtc is { } t ? $", back to {t.ToLocalTime():g}." : "."), true);
     }
