@@ -48,9 +48,9 @@ public sealed class AlertDispatcher {
                 results.Add(new DeliveryResult(AlertChannel.Tray, alert.Key, true, ""));
             }
             if (s.Teams && EditionPolicy.CanDeliver(AlertChannel.Teams, paid))
-                results.Add(await Webhook(AlertChannel.Teams, "webhook:teams", WebhookPayloads.Teams(alert), alert, secret, ct));
+                results.Add(await Webhook(AlertChannel.Teams, AlertSettings.TeamsKey, WebhookPayloads.Teams(alert), alert, secret, ct));
             if (s.Slack && EditionPolicy.CanDeliver(AlertChannel.Slack, paid))
-                results.Add(await Webhook(AlertChannel.Slack, "webhook:slack", WebhookPayloads.Slack(alert), alert, secret, ct));
+                results.Add(await Webhook(AlertChannel.Slack, AlertSettings.SlackKey, WebhookPayloads.Slack(alert), alert, secret, ct));
             if (s.Email && EditionPolicy.CanDeliver(AlertChannel.Email, paid))
                 results.Add(await Email(s, alert, secret, ct));
         }
@@ -81,7 +81,7 @@ public sealed class AlertDispatcher {
         if (!s.Smtp.IsComplete)
             return Fail(AlertChannel.Email, a, "Email: the mail server, sender and recipient are not all set.");
         try {
-            await _mail.SendAsync(s.Smtp, secret("smtp:password"), WebhookPayloads.EmailSubject(a), WebhookPayloads.EmailBody(a), ct)
+            await _mail.SendAsync(s.Smtp, secret(AlertSettings.SmtpPasswordKey), WebhookPayloads.EmailSubject(a), WebhookPayloads.EmailBody(a), ct)
                        .ConfigureAwait(false);
             return new DeliveryResult(AlertChannel.Email, a.Key, true, "");
         } catch (OperationCanceledException) when (ct.IsCancellationRequested) {

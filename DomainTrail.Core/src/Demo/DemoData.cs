@@ -158,7 +158,7 @@ public static class DemoData
             if (dc.Name.StartsWith("dc02", StringComparison.Ordinal))
                 gf["0CCE923C-69AE-11D9-BED3-505054503030"] = new AuditSetting(false, false);
             result.Dcs.Add(AuditPolicyChecker.Check(dc,
-                new AuditPolicyRead("auditpol on this domain controller (demo)", "Read with auditpol: the effective policy of the domain controller at the time of the check. English output is expected; other languages show as Unknown.", true, gf, ""),
+                new AuditPolicyRead("auditpol on this domain controller (demo)", AuditPolicySource.AuditpolLimits, true, gf, ""),
                 false, null, nowUtc));
         }
         return result;

@@ -222,7 +222,7 @@ public static class ReportBuilder
                 Title = $"Enabled accounts with no logon for {c.StaleDays} days or more ({stale.Count})",
                 Columns = ["Account", "Name", "Days since logon", "Detail", "Distinguished name"],
                 Rows = stale.Select(s => new[] { s.Account.SamAccountName, s.Account.DisplayName, s.DaysSinceLogon?.ToString() ?? "never", s.Reason, s.Account.Dn }).ToList(),
-                Note = "lastLogonTimestamp is replicated between domain controllers only every 9 to 14 days, so a logon in the last two weeks may not show yet.",
+                Note = AccountAnalyzer.LagNote,
             },
             new ReportTable
             {
