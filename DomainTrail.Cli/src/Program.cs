@@ -11,7 +11,7 @@ try
     // writes never hold up a command.
     Log.Logger = AutoTicketLogging
         .AddAutoTicket(
-            new Serilog.LoggerConfiguration()
+            new LoggerConfiguration()
                 .MinimumLevel.Information()
                 .WriteTo.Async(w => w.File(Path.Combine(Paths.LogDir, "DomainTrail-cli-.log"), fileSizeLimitBytes: 1073741824,
                         rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14),

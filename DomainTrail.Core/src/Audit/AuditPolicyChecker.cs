@@ -235,7 +235,7 @@ public static class AuditPolicyChecker
                 // A thrown read becomes a non-authoritative read with no settings and the error
                 // text. Check then marks every needed subcategory Unknown.
                 read = new AuditPolicyRead("", "", false,
-                    new System.Collections.Generic.Dictionary<string, AuditSetting>(), CollectionEngine.ErrorText(ex));
+                    new Dictionary<string, AuditSetting>(), CollectionEngine.ErrorText(ex));
             }
 
             LogInfo? log = null;

@@ -63,7 +63,6 @@ public static class AuditPolicyParser
             }
 
             AuditSetting? setting = null;
-            int val;
             // The inclusion text is preferred. The numeric value is used only when the text is
             // absent or unreadable.
             if (inclCol >= 0 && fields.Count > inclCol)
@@ -71,7 +70,7 @@ public static class AuditPolicyParser
                 setting = FromText(fields[inclCol]);
             }
             if (setting is null && valCol >= 0 && fields.Count > valCol
-                && int.TryParse(fields[valCol].Trim(), out val))
+                && int.TryParse(fields[valCol].Trim(), out var val))
             {
                 // Bit 1 is success and bit 2 is failure. 3 gives both, and 0 gives "No Auditing".
                 setting = new AuditSetting((val & 1) != 0, (val & 2) != 0);

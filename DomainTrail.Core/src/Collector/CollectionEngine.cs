@@ -57,7 +57,7 @@ public sealed class CollectionEngine
 
     private readonly IEventSource _source;
     private readonly EventStore _store;
-    private readonly Func<DateTime>? _now;
+    private readonly Func<DateTime> _now;
 
     public CollectionEngine(IEventSource source, EventStore store, Func<DateTime>? clock = null)
     {
@@ -71,7 +71,7 @@ public sealed class CollectionEngine
     {
         var result = new CollectionResult();
         // The clock is read once, so every DC in a run shares the same now and cutoff.
-        var now = _now!();
+        var now = _now();
         var historyDays = EditionPolicy.HistoryDays(paid, settings.RetentionDays);
         var cutoff = now.AddDays(-historyDays);
         var options = new ParserOptions

@@ -82,7 +82,7 @@ public static class CredentialStore
                 ? v
                 : Error(out error, "No secret is stored under this name. Open the setting and enter it again.");
         }
-        catch (Exception ex) when (ex is CryptographicException or System.IO.IOException or System.Text.Json.JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is CryptographicException or IOException or JsonException or UnauthorizedAccessException)
         {
             return Error(out error, "The stored secrets could not be read (they belong to another Windows user or computer). Enter them again.");
         }

@@ -148,7 +148,7 @@ public static class ReportRenderers
     {
         EnsureFonts();
 
-        var doc = new MigraDocCore.DocumentObjectModel.Document();
+        var doc = new Document();
         doc.Info.Title = r.Title;
         doc.Info.Author = "DomainTrail";
         doc.Styles["Normal"].Font.Name = "Arial";
