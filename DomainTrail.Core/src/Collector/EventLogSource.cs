@@ -120,7 +120,7 @@ public sealed class EventLogSource : IEventSource
         // before the caller sees the first event, so the caller's cap applies only once all
         // matching events are in memory.
         using var session = OpenSession(dc, password);
-        var byRecordId = new List<RawEvent>();
+        var events = new List<RawEvent>();
         foreach (var query in BuildQueries(afterRecordId, sinceUtc, eventIds, 10))
         {
             var q = new EventLogQuery(Channel, PathType.LogName, query) { Session = session };
@@ -130,11 +130,11 @@ public sealed class EventLogSource : IEventSource
                 ct.ThrowIfCancellationRequested();
                 using var ev = reader.ReadEvent();
                 if (ev is null) break;
-                byRecordId.Add(new RawEvent(ev.RecordId ?? 0, ev.TimeCreated?.ToUniversalTime() ?? DateTime.UtcNow, ev.ToXml()));
+                events.Add(new RawEvent(ev.RecordId ?? 0, ev.TimeCreated?.ToUniversalTime() ?? DateTime.UtcNow, ev.ToXml()));
             }
         }
         // Oldest first, so the per-DC cap on a huge first run keeps the start and the next run
         // continues from there.
-        return byRecordId.OrderBy(e => e.RecordId);
+        return events.OrderBy(e => e.RecordId);
     }
 }

@@ -152,13 +152,13 @@ public static class DemoData
             // Every required subcategory starts as met, and the Logon subcategory is set on for
             // both success and failure whatever it needs. Keys compare without case, so the
             // override below replaces a matching entry.
-            var gf = new Dictionary<string, AuditSetting>(AuditPolicyChecker.Needs.Select(n =>
+            var settingsByGuid = new Dictionary<string, AuditSetting>(AuditPolicyChecker.Needs.Select(n =>
                 new KeyValuePair<string, AuditSetting>(n.Guid, new AuditSetting(n.NeedSuccess || n.Subcategory == "Logon", n.NeedFailure || n.Subcategory == "Logon"))), StringComparer.OrdinalIgnoreCase);
             // Ordinal prefix test on the host name; dc01 keeps every need met.
             if (dc.Name.StartsWith("dc02", StringComparison.Ordinal))
-                gf["0CCE923C-69AE-11D9-BED3-505054503030"] = new AuditSetting(false, false);
+                settingsByGuid["0CCE923C-69AE-11D9-BED3-505054503030"] = new AuditSetting(false, false);
             result.Dcs.Add(AuditPolicyChecker.Check(dc,
-                new AuditPolicyRead("auditpol on this domain controller (demo)", AuditPolicySource.AuditpolLimits, true, gf, ""),
+                new AuditPolicyRead("auditpol on this domain controller (demo)", AuditPolicySource.AuditpolLimits, true, settingsByGuid, ""),
                 false, null, nowUtc));
         }
         return result;

@@ -254,13 +254,13 @@ public static class ReportBuilder
                 Columns = ["Successful logons", "Failed logons", "Special-privilege logons"],
                 Rows = [[logons.Count.ToString(), failed.Count.ToString(), special.Count.ToString()]],
             },
-            Top2("Accounts with the most failed logons", "Account", failed.GroupBy(r => r.Target)),
-            Top2("Sources of failed logons", "Source", failed.GroupBy(r => r.Detail.Contains("from ") ? r.Detail[(r.Detail.IndexOf("from ", StringComparison.Ordinal) + 5)..] : "unknown")),
-            Top2("Accounts with special-privilege logons", "Account", special.GroupBy(r => r.Target)),
+            TopEvents("Accounts with the most failed logons", "Account", failed.GroupBy(r => r.Target)),
+            TopEvents("Sources of failed logons", "Source", failed.GroupBy(r => r.Detail.Contains("from ") ? r.Detail[(r.Detail.IndexOf("from ", StringComparison.Ordinal) + 5)..] : "unknown")),
+            TopEvents("Accounts with special-privilege logons", "Account", special.GroupBy(r => r.Target)),
         ];
     }
 
-    private static ReportTable Top2(string title, string first, IEnumerable<IGrouping<string, ChangeRecord>> groups)
+    private static ReportTable TopEvents(string title, string first, IEnumerable<IGrouping<string, ChangeRecord>> groups)
     {
         var t = new ReportTable { Title = title, Columns = [first, "Events", "Last seen (UTC)"] };
         t.Rows = groups.OrderByDescending(g => g.Count()).Take(20).Select(g => new[] { g.Key, g.Count().ToString(), g.Max(r => r.TimeUtc).ToString("yyyy-MM-dd HH:mm") }).ToList();
